@@ -149,7 +149,7 @@ internal static class NativeHost {
     private static int Main(string[] args){
         Session session=null;
         try {
-            if(args.Length<1 || args.Length>2 || args[0]!="chrome-extension://EXTENSION_ID/") return 2;
+            if(args.Length<1 || args.Length>2 || args[0]!="chrome-extension://"+ReleaseConfig.ExtensionId+"/") return 2;
             if(args.Length==2 && !Regex.IsMatch(args[1],@"^--parent-window=\d+$")) return 2;
             Paths paths=new Paths(); paths.Validate();
             string executable=Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
@@ -212,7 +212,7 @@ internal static class Installation {
             }
             string version=RepairExtension(updater,release,zip);
             string installedExecutable=InstallHost(paths,executable);
-            var host=new Dictionary<string,object>{{"name","com.torterio.importer"},{"description","示例浏览器导入插件本机更新助手"},{"path",installedExecutable},{"type","stdio"},{"allowed_origins",new[]{"chrome-extension://EXTENSION_ID/"}}};
+            var host=new Dictionary<string,object>{{"name","com.torterio.importer"},{"description","示例浏览器导入插件本机更新助手"},{"path",installedExecutable},{"type","stdio"},{"allowed_origins",new[]{"chrome-extension://"+ReleaseConfig.ExtensionId+"/"}}};
             Safety.AtomicWrite(HostManifest(paths),Json.Write(host));
             foreach(string registry in Registries) using(RegistryKey key=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registry)) key.SetValue("",HostManifest(paths),RegistryValueKind.String);
             if(File.Exists(paths.S("host-disabled.json"))) File.Delete(paths.S("host-disabled.json"));
