@@ -9,7 +9,7 @@ run=$(cd "$(dirname "$0")" && pwd)/run
 if [ "${1:-}" = stop ]; then pkill -f "openssl s_server -quiet -accept 443" || true; exit 0; fi
 mkdir -p "$run/www/downloads"; cd "$run"
 if [ ! -f server.pem ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Torterio test CA" -keyout ca.key -out ca.pem 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Torterio test CA $(date +%s%N)" -keyout ca.key -out ca.pem 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=updates.example" -keyout server.key -out server.csr 2>/dev/null
   printf 'subjectAltName=DNS:updates.example\n' > server.ext
   openssl x509 -req -in server.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 3650 -extfile server.ext -out server.pem 2>/dev/null
