@@ -17,7 +17,7 @@ fi
 cert-sync --quiet --user ca.pem >/dev/null
 grep -q '[[:space:]]updates\.example$' /etc/hosts || echo '127.0.0.1 updates.example' >> /etc/hosts
 if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
-  (cd www && nohup openssl s_server -quiet -accept 443 -cert ../server.pem -key ../server.key -WWW >/dev/null 2>&1 &)
+  (cd www && exec nohup openssl s_server -quiet -accept 443 -cert ../server.pem -key ../server.key -WWW >/dev/null 2>&1) &
   for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.1; done
 fi
 echo "update server: https://updates.example/ serving $run/www"
