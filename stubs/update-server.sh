@@ -15,9 +15,10 @@ if [ ! -f server.pem ]; then
   openssl x509 -req -in server.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 3650 -extfile server.ext -out server.pem 2>/dev/null
 fi
 cert-sync --quiet --user ca.pem >/dev/null
+answers(){ (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; }
 grep -q '[[:space:]]updates\.example$' /etc/hosts || echo '127.0.0.1 updates.example' >> /etc/hosts
-if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
+if ! answers; then
   (cd www && exec nohup openssl s_server -quiet -accept 443 -cert ../server.pem -key ../server.key -WWW >/dev/null 2>&1) &
-  for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.1; done
+  for _ in $(seq 50); do answers && break; sleep 0.1; done
 fi
 echo "update server: https://updates.example/ serving $run/www"

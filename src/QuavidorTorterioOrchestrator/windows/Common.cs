@@ -56,8 +56,10 @@ internal sealed class Paths {
     internal string Host { get { return Path.Combine(Root,"host"); } }
     internal void Create(){ Directory.CreateDirectory(Path.Combine(Root,"state")); Validate(); }
     internal void Validate(){ Safety.Require(Directory.Exists(Path.Combine(Root,"state")),"INSTALLATION_INVALID"); Safety.NoLinks(Path.Combine(Root,"state")); }
-    internal string InstallationId(){
-        try { Dictionary<string,object> value=Json.Read(Safety.LimitedFile(S("installation.json"),2048)); Json.Keys(value,new[]{"schemaVersion","installationId"}); string id=Json.Text(value,"installationId"); if(Json.Number(value,"schemaVersion")==1 && Regex.IsMatch(id,"^[a-f0-9]{32}$")) return id; } catch {}
+    internal string InstallationId(){ return IdOf(Safety.LimitedFile(S("installation.json"),2048)); }
+    // The stamp that installation.json and the extension's torterio-install.json share: {"schemaVersion":1,"installationId":…}.
+    internal static string IdOf(byte[] stamp){
+        try { Dictionary<string,object> value=Json.Read(stamp); Json.Keys(value,new[]{"schemaVersion","installationId"}); string id=Json.Text(value,"installationId"); if(Json.Number(value,"schemaVersion")==1 && Regex.IsMatch(id,"^[a-f0-9]{32}$")) return id; } catch {}
         throw new UpdateException("INSTALLATION_INVALID");
     }
     internal FileStream Lock(bool exclusive){
@@ -103,7 +105,7 @@ internal sealed class Release {
             string root=Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; int count=0;
             foreach(string path in Directory.GetFiles(root,"*",SearchOption.AllDirectories)) {
                 string name=path.Substring(root.Length).Replace(Path.DirectorySeparatorChar,'/'); byte[] bytes=Safety.LimitedFile(path,8388608); string hash; count++;
-                if(installed && name=="torterio-install.json") { Dictionary<string,object> stamp=Json.Read(bytes); Json.Keys(stamp,new[]{"schemaVersion","installationId"}); if(Json.Number(stamp,"schemaVersion")!=1 || Json.Text(stamp,"installationId")!=paths.InstallationId()) return false; }
+                if(installed && name=="torterio-install.json") { if(Paths.IdOf(bytes)!=paths.InstallationId()) return false; }
                 else if(!files.TryGetValue(name,out hash) || Safety.Sha(bytes)!=hash) return false;
             }
             return count==files.Count+(installed?1:0);
