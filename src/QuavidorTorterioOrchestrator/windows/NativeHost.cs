@@ -20,7 +20,7 @@ internal sealed class Updater {
             Safety.Require(url=="https://updates.example/downloads/quavidor-torterio-import-update.json" || Regex.IsMatch(url,@"^https://updates\.example/downloads/quavidor-torterio-import-\d{1,5}(\.\d{1,5}){1,3}\.zip$"),"UPDATE_INVALID");
             ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
             string current=url; int timeoutMilliseconds=url=="https://updates.example/downloads/quavidor-torterio-import-update.json"?30000:75000;
-            HttpWebRequest request=(HttpWebRequest)WebRequest.Create(current); request.AllowAutoRedirect=false; request.Timeout=20000; request.ReadWriteTimeout=20000; request.UserAgent="Torterio-Importer-Updater/1.0.1"; request.AutomaticDecompression=DecompressionMethods.None;
+            HttpWebRequest request=(HttpWebRequest)WebRequest.Create(current); request.AllowAutoRedirect=false; request.Timeout=20000; request.ReadWriteTimeout=20000; request.UserAgent="Torterio-Importer-Updater/"+ReleaseConfig.HelperVersion; request.AutomaticDecompression=DecompressionMethods.None;
             using (new Timer(delegate { request.Abort(); },null,timeoutMilliseconds,Timeout.Infinite))
             using (HttpWebResponse response=(HttpWebResponse)request.GetResponse()) {
                 Safety.Require(response.StatusCode==HttpStatusCode.OK && response.ResponseUri.AbsoluteUri==current && response.ContentLength<=max,"UPDATE_INVALID");
@@ -114,7 +114,7 @@ internal sealed class Session:IDisposable {
             if(action=="endImport") { End(); result=new Dictionary<string,object>{{"ending",false}}; }
             else if(action=="beginImport") { if(lease==null) { FileStream handle=Updater.Paths.Lock(false); try { Updater.RequireEnabled(); Updater.Current(); lease=handle; } catch { handle.Dispose(); throw; } } result=new Dictionary<string,object>{{"ending",true}}; }
             else if(action=="applyUpdate") { if(lease!=null) throw new UpdateException("IMPORT_BUSY"); result=Updater.Apply(); }
-            else if(action=="getState"||action=="checkUpdate") using(Updater.Paths.Lock(false)) { Updater.RequireEnabled(); Release current=Updater.Current(); if(action=="getState") result=new Dictionary<string,object>{{"browserVersion","1.0.1"},{"pluginVersion",current.Version},{"importBusy",lease!=null}}; else { Release target=Updater.Check(); result=new Dictionary<string,object>{{"currentVersion",current.Version},{"latestVersion",target.Version},{"available",Safety.VersionOf(target.Version)>Safety.VersionOf(current.Version)},{"notes",target.Notes},{"browserVersion","1.0.1"}}; } }
+            else if(action=="getState"||action=="checkUpdate") using(Updater.Paths.Lock(false)) { Updater.RequireEnabled(); Release current=Updater.Current(); if(action=="getState") result=new Dictionary<string,object>{{"browserVersion",ReleaseConfig.HelperVersion},{"pluginVersion",current.Version},{"importBusy",lease!=null}}; else { Release target=Updater.Check(); result=new Dictionary<string,object>{{"currentVersion",current.Version},{"latestVersion",target.Version},{"available",Safety.VersionOf(target.Version)>Safety.VersionOf(current.Version)},{"notes",target.Notes},{"browserVersion",ReleaseConfig.HelperVersion}}; } }
             else throw new UpdateException("BAD_REQUEST");
             return new Dictionary<string,object>{{"id",id},{"ok",true},{"result",result}};
         } catch(UpdateException ex) { return new Dictionary<string,object>{{"id",id},{"ok",false},{"error",new Dictionary<string,object>{{"code",ex.Code},{"message",Message(ex.Code)}}}}; }
@@ -153,7 +153,7 @@ internal static class NativeHost {
             if(args.Length==2 && !Regex.IsMatch(args[1],@"^--parent-window=\d+$")) return 2;
             Paths paths=new Paths(); paths.Validate();
             string executable=Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
-            Safety.Require(executable.Equals(Path.Combine(paths.Host,"Torterio.Importer.Host-1.0.1.exe"),StringComparison.OrdinalIgnoreCase)||executable.Equals(Path.Combine(paths.Host,"Torterio.Importer.Host.exe"),StringComparison.OrdinalIgnoreCase),"INSTALLATION_INVALID");
+            Safety.Require(executable.Equals(Path.Combine(paths.Host,"Torterio.Importer.Host-"+ReleaseConfig.HelperVersion+".exe"),StringComparison.OrdinalIgnoreCase)||executable.Equals(Path.Combine(paths.Host,"Torterio.Importer.Host.exe"),StringComparison.OrdinalIgnoreCase),"INSTALLATION_INVALID");
             Updater updater=new Updater(paths);
             if(File.Exists(paths.S("transaction.json"))) using(FileStream lease=paths.Lock(true)) updater.Recover();
             session=new Session(updater);
@@ -185,14 +185,14 @@ internal static class Installation {
     }
     internal static string InstallHost(Paths paths,byte[] executable){
         Directory.CreateDirectory(paths.Host); Safety.NoLinks(paths.Host);
-        string target=Path.Combine(paths.Host,"Torterio.Importer.Host-1.0.1.exe");
+        string target=Path.Combine(paths.Host,"Torterio.Importer.Host-"+ReleaseConfig.HelperVersion+".exe");
         if(File.Exists(HostManifest(paths))) {
             Dictionary<string,object> manifest=Json.Read(Safety.LimitedFile(HostManifest(paths),8192));
             string existing=Json.Text(manifest,"path"); string dir=Path.GetDirectoryName(Path.GetFullPath(existing));
             if(dir.Equals(paths.Host,StringComparison.OrdinalIgnoreCase) && Regex.IsMatch(Path.GetFileName(existing),@"^Torterio\.Importer\.Host(-\d+(\.\d+){2})?\.exe$") && File.Exists(existing)) {
                 Safety.NoLinks(existing);
                 System.Diagnostics.FileVersionInfo info=System.Diagnostics.FileVersionInfo.GetVersionInfo(existing);
-                if(!string.IsNullOrEmpty(info.FileVersion) && Safety.VersionOf(info.FileVersion)>Safety.VersionOf("1.0.1")) return existing;
+                if(!string.IsNullOrEmpty(info.FileVersion) && Safety.VersionOf(info.FileVersion)>Safety.VersionOf(ReleaseConfig.HelperVersion)) return existing;
             }
         }
         Safety.NoLinks(target); if(!File.Exists(target) || Safety.Sha(Safety.LimitedFile(target,8388608))!=Safety.Sha(executable)) Safety.AtomicWrite(target,executable);
