@@ -19,11 +19,11 @@ internal sealed class Updater {
         try {
             Safety.Require(url=="https://updates.example/downloads/quavidor-torterio-import-update.json" || Regex.IsMatch(url,@"^https://updates\.example/downloads/quavidor-torterio-import-\d{1,5}(\.\d{1,5}){1,3}\.zip$"),"UPDATE_INVALID");
             ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
-            string current=url; int timeoutMilliseconds=url=="https://updates.example/downloads/quavidor-torterio-import-update.json"?30000:75000;
-            HttpWebRequest request=(HttpWebRequest)WebRequest.Create(current); request.AllowAutoRedirect=false; request.Timeout=20000; request.ReadWriteTimeout=20000; request.UserAgent="Torterio-Importer-Updater/"+ReleaseConfig.HelperVersion; request.AutomaticDecompression=DecompressionMethods.None;
+            int timeoutMilliseconds=url=="https://updates.example/downloads/quavidor-torterio-import-update.json"?30000:75000;
+            HttpWebRequest request=(HttpWebRequest)WebRequest.Create(url); request.AllowAutoRedirect=false; request.Timeout=20000; request.ReadWriteTimeout=20000; request.UserAgent="Torterio-Importer-Updater/"+ReleaseConfig.HelperVersion; request.AutomaticDecompression=DecompressionMethods.None;
             using (new Timer(delegate { request.Abort(); },null,timeoutMilliseconds,Timeout.Infinite))
             using (HttpWebResponse response=(HttpWebResponse)request.GetResponse()) {
-                Safety.Require(response.StatusCode==HttpStatusCode.OK && response.ResponseUri.AbsoluteUri==current && response.ContentLength<=max,"UPDATE_INVALID");
+                Safety.Require(response.StatusCode==HttpStatusCode.OK && response.ResponseUri.AbsoluteUri==url && response.ContentLength<=max,"UPDATE_INVALID");
                 using(Stream stream=response.GetResponseStream()) return Safety.ReadBounded(stream,max);
             }
         } catch(UpdateException){ throw; } catch { throw new UpdateException("NETWORK_ERROR"); }
@@ -155,7 +155,7 @@ internal static class NativeHost {
             string executable=Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
             Safety.Require(executable.Equals(Path.Combine(paths.Host,"Torterio.Importer.Host-"+ReleaseConfig.HelperVersion+".exe"),StringComparison.OrdinalIgnoreCase)||executable.Equals(Path.Combine(paths.Host,"Torterio.Importer.Host.exe"),StringComparison.OrdinalIgnoreCase),"INSTALLATION_INVALID");
             Updater updater=new Updater(paths);
-            if(File.Exists(paths.S("transaction.json"))) using(FileStream lease=paths.Lock(true)) updater.Recover();
+            if(File.Exists(paths.S("transaction.json"))) using(paths.Lock(true)) updater.Recover();
             session=new Session(updater);
             Protocol.Run(Console.OpenStandardInput(),Console.OpenStandardOutput(),session);
             return 0;
@@ -201,7 +201,6 @@ internal static class Installation {
     internal static string Install(Paths paths,byte[] envelope,byte[] zip,byte[] executable){
         Release release=Release.Parse(envelope); Safety.Require(zip.Length==release.Bytes && Safety.Sha(zip)==release.Hash,"UPDATE_INVALID");
         paths.Create();
-        string result;
         using(paths.Lock(true)) {
             Updater updater=new Updater(paths); updater.Recover();
             if(!File.Exists(paths.S("installation.json"))) {
@@ -216,9 +215,8 @@ internal static class Installation {
             Safety.AtomicWrite(HostManifest(paths),Json.Write(host));
             foreach(string registry in Registries) using(RegistryKey key=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registry)) key.SetValue("",HostManifest(paths),RegistryValueKind.String);
             if(File.Exists(paths.S("host-disabled.json"))) File.Delete(paths.S("host-disabled.json"));
-            result=version;
+            return version;
         }
-        return result;
     }
     internal static void Unregister(Paths paths){
         using(paths.Lock(true)) {
